@@ -554,13 +554,13 @@ public sealed partial class ScopeChartControl : UserControl
 
     private void DrawTriggerLines(CanvasDrawingSession ds, double min, double range, float drawWidth, float drawHeight, float height, float leftPadding = LeftPadding)
     {
-        // A null config is drawn as a default TriggerConfig. Any mode other than Single draws both
-        // limit lines.
+        // A null config is drawn as a default TriggerConfig. Any mode other than Threshold draws
+        // both limit lines.
         var trigger = TriggerConfig ?? new TriggerConfig();
         var upperColor = Color.FromArgb(255, 255, 138, 95);
         var lowerColor = Color.FromArgb(255, 98, 185, 255);
 
-        if (trigger.Mode == TriggerMode.Single)
+        if (trigger.Mode == TriggerMode.Threshold)
         {
             var y = ValueToY(trigger.Threshold, min, range, drawHeight, height);
             if (float.IsFinite(y))
