@@ -681,6 +681,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         foreach (var ev in triggers)
             TriggerEvents.Add(ev);
         RefreshTriggerDisplays();
+        OnPropertyChanged(nameof(TriggerCount));
+        OnPropertyChanged(nameof(TriggerCountColor));
 
         PointsVersion++;
         OnPropertyChanged(nameof(ChartPoints));
