@@ -62,9 +62,10 @@ public sealed class SerialPortServiceTests : IDisposable
         Assert.Equal("START 100 2", meter.ReadLine());
 
         var first = Frame(1, 123456, 10, [1.5f, -2.25f]);
-        meter.Write(first, 0, 7);
+        // Split right after the 0xAA, which must be kept as the start of the next header.
+        meter.Write(first, 0, 1);
         Thread.Sleep(150);
-        meter.Write(first, 7, first.Length - 7);
+        meter.Write(first, 1, first.Length - 1);
         meter.Write(Frame(0, 7, 1, [9f], badChecksum: true), 0, 15);
         var last = Frame(0, 123476, 1, [0.125f]);
         meter.Write(last, 0, last.Length);
