@@ -732,16 +732,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (settings == null) return;
 
-            ReadRateHz = settings.ReadRateHz;
-            DownsamplingMode = settings.DownsamplingMode;
-            AutoXAxis = settings.AutoXAxis;
-            PeakDownsampling = settings.PeakDownsampling;
-            PeakPointCount = settings.PeakPointCount;
-            // The flag stops OnAutoYAxisChanged from overwriting the saved manual range with the
-            // auto range while AutoYAxis is being restored.
+            // The flag stops OnPeakDownsamplingChanged/OnPeakPointCountChanged from saving
+            // half-loaded settings, and OnAutoYAxisChanged from overwriting the saved manual
+            // range with the auto range while AutoYAxis is being restored.
             _loadingSettings = true;
             try
             {
+                ReadRateHz = settings.ReadRateHz;
+                DownsamplingMode = settings.DownsamplingMode;
+                AutoXAxis = settings.AutoXAxis;
+                PeakDownsampling = settings.PeakDownsampling;
+                PeakPointCount = settings.PeakPointCount;
                 // Saved values go through the same clamping as interactive edits.
                 SetManualYAxisRange(settings.ManualYAxisMin, settings.ManualYAxisMax);
                 AutoYAxis = settings.AutoYAxis;
