@@ -717,6 +717,10 @@ public sealed partial class ScopeChartControl : UserControl
                 _dragTimeMin = _viewTimeMin;
                 _dragTimeMax = _viewTimeMax;
             }
+            else if (AutoXAxis && IsRunning && points2.Count > 2000)
+            {
+                _dragTimeMin = points2[^2000].Time;
+            }
         }
         // Capture keeps move and release events coming when the pointer leaves the canvas
         // mid-drag.
