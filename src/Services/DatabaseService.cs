@@ -93,13 +93,16 @@ namespace DC100WinUI3.Services
         ";
                 cmd.ExecuteNonQuery();
                 // The upsert in UpsertTriggerEvents names (session_id, start_time_ms) as its
-                // conflict target, so this unique index must exist for that insert to work. It
-                // runs as its own command, so a failure here leaves the tables above already
-                // created.
+                // conflict target, so this unique index must exist for that insert to work. Rows
+                // that repeat a key, left by a database made before the index, would stop it
+                // being created, so only the latest row of each key is kept. It runs as its own
+                // command, so a failure here leaves the tables above already created.
                 try
                 {
                     using var idxCmd = connection.CreateCommand();
                     idxCmd.CommandText = @"
+                DELETE FROM trigger_events WHERE id NOT IN
+                    (SELECT MAX(id) FROM trigger_events GROUP BY session_id, start_time_ms);
                 CREATE UNIQUE INDEX IF NOT EXISTS idx_trig_events_session_start
                     ON trigger_events(session_id, start_time_ms)";
                     idxCmd.ExecuteNonQuery();
