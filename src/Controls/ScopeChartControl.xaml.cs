@@ -288,7 +288,7 @@ public sealed partial class ScopeChartControl : UserControl
             // Example: a 600 px canvas gives totalWidth 644 and drawW 644 - 52 - 8 = 580. That is
             // the same plot width as on screen (600 - 8 - 8), so points land at the same relative
             // x.
-            var drawW = totalWidth - yAxisArea - 8;
+            var drawW = totalWidth - yAxisArea - RightPadding;
             var drawH = height - TopPadding - BottomPadding;
 
             // The export gets an opaque background, while the on-screen canvas is cleared to
@@ -381,15 +381,15 @@ public sealed partial class ScopeChartControl : UserControl
         var drawHeight = height - TopPadding - BottomPadding;
         if (drawHeight <= 0) return;
 
-        var labelStep = range / 5.0;
+        var labelStep = range / GridLineCount;
         // Decimals follow the label step. Range 0.5 gives step 0.1 and 1 decimal; range 0.04 gives
         // step 0.008 and 3 decimals.
         var decimalPlaces = labelStep >= 1 ? 0 : labelStep >= 0.1 ? 1 : labelStep >= 0.01 ? 2 : labelStep >= 0.001 ? 3 : labelStep >= 0.0001 ? 4 : 5;
 
         for (var i = 0; i <= GridLineCount; i++)
         {
-            var value = max - range * i / (double)GridLineCount;
-            var py = TopPadding + drawHeight * i / (double)GridLineCount;
+            var value = max - range * i / GridLineCount;
+            var py = TopPadding + drawHeight * i / GridLineCount;
 
             var text = new TextBlock
             {
@@ -437,7 +437,7 @@ public sealed partial class ScopeChartControl : UserControl
             var gridColor = Color.FromArgb(61, 70, 111, 132);
             for (var i = 0; i <= GridLineCount; i++)
             {
-                var y = TopPadding + drawHeight * i / (float)GridLineCount;
+                var y = TopPadding + drawHeight * i / GridLineCount;
                 ds.DrawLine(LeftPadding, y, width - RightPadding, y, gridColor, 1f);
             }
 
@@ -538,7 +538,7 @@ public sealed partial class ScopeChartControl : UserControl
         var range = max - min;
         if (range <= 0) range = 1;
 
-        var labelStep = range / 5.0;
+        var labelStep = range / GridLineCount;
         var decimalPlaces = labelStep >= 1 ? 0 : labelStep >= 0.1 ? 1 : labelStep >= 0.01 ? 2 : labelStep >= 0.001 ? 3 : labelStep >= 0.0001 ? 4 : 5;
 
         var textColor = Color.FromArgb(153, 120, 148, 179);
@@ -546,8 +546,8 @@ public sealed partial class ScopeChartControl : UserControl
 
         for (var i = 0; i <= GridLineCount; i++)
         {
-            var value = max - range * i / (double)GridLineCount;
-            var py = TopPadding + drawHeight * i / (float)GridLineCount;
+            var value = max - range * i / GridLineCount;
+            var py = TopPadding + drawHeight * i / GridLineCount;
             ds.DrawText(value.ToString($"F{decimalPlaces}"), 40f, py, textColor, format);
         }
     }
@@ -705,21 +705,19 @@ public sealed partial class ScopeChartControl : UserControl
         var point = e.GetCurrentPoint(ChartCanvas);
         _dragging = true;
         _dragStartX = point.Position.X;
-        var points2 = Points;
-        if (points2 != null && points2.Count >= 2)
+        var points = Points;
+        if (points != null && points.Count >= 2)
         {
-            var times = new double[points2.Count];
-            for (var i = 0; i < points2.Count; i++) times[i] = points2[i].Time;
-            _dragTimeMin = times[0];
-            _dragTimeMax = times[^1];
+            _dragTimeMin = points[0].Time;
+            _dragTimeMax = points[^1].Time;
             if (_userScrolled && double.IsFinite(_viewTimeMin))
             {
                 _dragTimeMin = _viewTimeMin;
                 _dragTimeMax = _viewTimeMax;
             }
-            else if (AutoXAxis && IsRunning && points2.Count > 2000)
+            else if (AutoXAxis && IsRunning && points.Count > 2000)
             {
-                _dragTimeMin = points2[^2000].Time;
+                _dragTimeMin = points[^2000].Time;
             }
         }
         // Capture keeps move and release events coming when the pointer leaves the canvas
@@ -795,7 +793,7 @@ public sealed partial class ScopeChartControl : UserControl
         var tRange = tMax - tMin;
         if (tRange <= 0) return;
 
-        var targetTime = tMin + (point.Position.X - LeftPadding) / (double)dw * tRange;
+        var targetTime = tMin + (point.Position.X - LeftPadding) / dw * tRange;
 
         var idx = 0;
         var minDist = double.MaxValue;
@@ -843,12 +841,8 @@ public sealed partial class ScopeChartControl : UserControl
         var points = Points;
         if (points == null || points.Count < 2) return;
 
-        var times = new double[points.Count];
-        for (var i = 0; i < points.Count; i++)
-            times[i] = points[i].Time;
-
-        var tMin = _userScrolled && double.IsFinite(_viewTimeMin) ? _viewTimeMin : times[0];
-        var tMax = _userScrolled && double.IsFinite(_viewTimeMax) ? _viewTimeMax : times[^1];
+        var tMin = _userScrolled && double.IsFinite(_viewTimeMin) ? _viewTimeMin : points[0].Time;
+        var tMax = _userScrolled && double.IsFinite(_viewTimeMax) ? _viewTimeMax : points[^1].Time;
 
         // The 2000-point window applies only before the user has panned or zoomed.
         if (AutoXAxis && IsRunning && !_userScrolled && points.Count > 2000)
@@ -869,7 +863,7 @@ public sealed partial class ScopeChartControl : UserControl
         var zoomFactor = delta > 0 ? 0.75 : 1.35;
         // The window is at least 0.001 s and never wider than the whole recording.
         var newRange = Math.Max(0.001, currentRange * zoomFactor);
-        newRange = Math.Min(newRange, times[^1] - times[0]);
+        newRange = Math.Min(newRange, points[^1].Time - points[0].Time);
 
         _viewTimeMin = pivotTime - xRatio * newRange;
         _viewTimeMax = _viewTimeMin + newRange;
