@@ -205,12 +205,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Zero-allocation readonly view of current chart points.
     /// </summary>
-    public IReadOnlyList<CurrentPoint> ChartPoints => _cachedChartPoints!;
-
-    // ═══════════ FlushPendingFrames ═══════════
-    // Must run on dispatcher thread. Racing with itself is prevented by
-    // the dispatcher's single-thread serialization + FlushAfterDelayAsync's
-    // Volatile.Write(_flushPending, 0) after the delay.
+    public IReadOnlyList<CurrentPoint> ChartPoints => _cachedChartPoints;
 
     public int TriggerCount => TriggerEvents.Count;
 
@@ -832,13 +827,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Scan ports on background thread
         var ports = await _serialService.ListPortsAsync();
 
-        var realPorts = ports;
-
         _dispatcher.TryEnqueue(() =>
         {
             // The simulation entry is always last and always present, so the fallback below always
             // finds a port.
-            var newPorts = new List<PortOption>(realPorts)
+            var newPorts = new List<PortOption>(ports)
             {
                 new() { Path = "__simulation__", FriendlyName = "模拟数据" }
             };
@@ -898,6 +891,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
     }
 
+    // Must run on dispatcher thread. Racing with itself is prevented by
+    // the dispatcher's single-thread serialization + FlushAfterDelayAsync's
+    // Volatile.Write(_flushPending, 0) after the delay.
     private void FlushPendingFrames(bool evenIfStopped = false)
     {
         List<AcquisitionFrame> frames;
