@@ -17,7 +17,7 @@ public static class SampleClock
     {
         // For example, 2000 ms elapsed, index 3 and step 10 give 2.03 s. A step below 1 counts as
         // 1.
-        long totalMs = (long)ElapsedMs(deviceTimestamp, originTimestamp) +
+        long totalMs = ElapsedMs(deviceTimestamp, originTimestamp) +
                        (long)sampleIndex * Math.Max(1, sampleStepMs);
         return totalMs / 1000.0;
     }

@@ -29,12 +29,12 @@ namespace DC100WinUI3.Services
 
         public DatabaseService()
         {
-            var localappData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var dir = Path.Combine(localappData, "DC100WinUI3");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var dir = Path.Combine(localAppData, "DC100WinUI3");
             _dbPath = Path.Combine(dir, "dc100_data.db");
             // SQLite creates the database file on open but not its folder, so the folder is
             // created first.
-            Directory.CreateDirectory(Path.GetDirectoryName(_dbPath)!);
+            Directory.CreateDirectory(dir);
             EnsureTables();
         }
 
